@@ -1,0 +1,7 @@
+namespace MediaIndex
+{
+    interface IYomi
+    {
+        string GetYomi(string src);
+    }
+}
