@@ -38,8 +38,7 @@ namespace MediaIndex
 
         string GetErrorImagePath(string size)
         {
-            return ("{0}\\thumb\\{1}\\error.jpg").Formatex(Util.GetUserPath(),
-                size);
+            return Path.Combine(Util.GetThumbPath(), size, "error.jpg");
         }
 
         string CreateErrorImage(string size)
@@ -104,7 +103,17 @@ namespace MediaIndex
 
         public Yomi()
         {
-            lang = Activator.CreateInstance(Type.GetTypeFromProgID("MSIME.Japan")) as IFELanguage;
+            Type type;
+            try
+            {
+                type = Type.GetTypeFromProgID("MSIME.Japan");
+            }
+            catch (NotImplementedException)
+            {
+                //COM がない (Mono) ときは同じ名前のクラス
+                type = Type.GetType("MSIME.Japan");
+            }
+            lang = Activator.CreateInstance(type) as IFELanguage;
             if (lang == null)
             {
                 throw new Exception("かな変換の初期化に失敗しました。");

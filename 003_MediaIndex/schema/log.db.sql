@@ -1,0 +1,5 @@
+create table log(
+    time text not null,
+    level text not null,
+    message text not null
+);
