@@ -37,7 +37,7 @@ namespace MediaIndex
             {
                 Send(id, page);
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is WebException))
             {
                 Log.Error("ファイルの送信に失敗しました。" + e.Message);
                 con.Response.StatusCode = 500;
