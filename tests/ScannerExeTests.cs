@@ -18,11 +18,11 @@ namespace MediaIndex.Tests
         public ScannerExeTests()
         {
             scanner.StartInfo.FileName = "Scanner.exe";
-            scanner.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            scanner.StartInfo.WorkingDirectory = Path.GetDirectoryName(typeof(ScannerExeTests).Assembly.Location);
             scanner.StartInfo.UseShellExecute = false;
             scanner.StartInfo.RedirectStandardInput = true;
             scanner.StartInfo.RedirectStandardOutput = true;
-            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            Environment.CurrentDirectory = Path.GetDirectoryName(typeof(ScannerExeTests).Assembly.Location);
             scanner.Start();
         }
 

@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace MediaIndex.Tests
+{
+    // 設定画面と追加画面、ログ
+    public class FormTests : IClassFixture<App>
+    {
+        readonly App app;
+        public FormTests(App app) { this.app = app; }
+
+        static T Get<T>(object form, string name)
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            var f = form.GetType().GetField(name, flags) ?? form.GetType().BaseType.GetField(name, flags);
+            return (T)f.GetValue(form);
+        }
+
+        // 設定画面の「追加...」
+        static void ClickLink(SetupForm setup, string handler)
+        {
+            typeof(SetupForm).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(setup, new object[] { null, null });
+        }
+
+        [Fact]
+        public void AddedLinesReachTheBoxesAndOkWritesOnlyChangedFilesAndReloads()
+        {
+            var folder = File.ReadAllText(Util.GetUserPath("folder.def"));
+            App.OnUi(() =>
+            {
+                var setup = new SetupForm();
+                setup.Show();
+                Assert.Equal(File.ReadAllText(Util.GetUserPath("mediatype.def")), Get<TextBox>(setup, "mediaTypeBox").Text);
+
+                ClickLink(setup, "mediaTypeAddButton_LinkClicked");
+                var typeForm = Get<MediaTypeAddForm>(setup, "mediaTypeAddForm");
+                Get<TextBox>(typeForm, "fileBox").Text = "*.webm";
+                Get<ComboBox>(typeForm, "typeBox").Text = "video/ds";
+                Get<Button>(typeForm, "addButton").PerformClick();
+                Assert.True(typeForm.IsDisposed);
+
+                ClickLink(setup, "playerAddButton_LinkClicked");
+                var playerForm = Get<PlayerAddForm>(setup, "playerAddForm");
+                Get<TextBox>(playerForm, "fileBox").Text = "*.webm";
+                Get<TextBox>(playerForm, "appBox").Text = "/usr/bin/mpv";
+                Get<Button>(playerForm, "addButton").PerformClick();
+
+                Assert.StartsWith("*.webm=video/ds\r\n", Get<TextBox>(setup, "mediaTypeBox").Text);
+                Assert.StartsWith("*.webm=/usr/bin/mpv?{media}\r\n", Get<TextBox>(setup, "playerBox").Text);
+                Get<Button>(setup, "acceptButton").PerformClick();
+                Assert.True(setup.IsDisposed);
+            });
+            Assert.Equal("video/ds", AppState.MediaType["*.webm"]);
+            Assert.Equal("/usr/bin/mpv?{media}", AppState.Player["*.webm"]);
+            Assert.Equal(folder, File.ReadAllText(Util.GetUserPath("folder.def")));
+        }
+
+        [Fact]
+        public void CancelWritesNothing()
+        {
+            var before = File.ReadAllText(Util.GetUserPath("folder.def"));
+            App.OnUi(() =>
+            {
+                var setup = new SetupForm();
+                setup.Show();
+                ClickLink(setup, "mediaTypeAddButton_LinkClicked");
+                Get<Button>(Get<MediaTypeAddForm>(setup, "mediaTypeAddForm"), "cancelButton").PerformClick();
+                Assert.Equal(File.ReadAllText(Util.GetUserPath("mediatype.def")), Get<TextBox>(setup, "mediaTypeBox").Text);
+                var box = Get<TextBox>(setup, "folderBox");
+                box.Text = "/elsewhere";
+                box.Modified = true;
+                Get<Button>(setup, "cancelButton").PerformClick();
+                Assert.True(setup.IsDisposed);
+            });
+            Assert.Equal(before, File.ReadAllText(Util.GetUserPath("folder.def")));
+        }
+
+        [Fact]
+        public void LogRowsAreReadAndCleared()
+        {
+            MediaIndex.Log.Alert("テストの警告");
+            Assert.Equal("alert", (string)app.Log("select level from log where message = 'テストの警告'")[0]);
+            Assert.Equal(0, (int)app.Api("ClearLog")["code"]);
+            Assert.Equal("ログをクリアしました。", (string)app.Log("select group_concat(message) from log")[0]);
+        }
+    }
+
+    // 終了すると Webサーバーが止まり、ログに終了の行が残る
+    public class ExitTests : IClassFixture<App>
+    {
+        readonly App app;
+        public ExitTests(App app) { this.app = app; }
+
+        [Fact]
+        public void ClosingTheMainFormStopsTheWebServerAndLogsTheEnd()
+        {
+            App.BeginOnUi(app.Form.Close);
+            App.Wait(() => app.Form.IsDisposed);
+            Assert.Throws<System.Net.WebException>(() => app.Get("/"));
+            using (var ldb = new Ldb(true))
+            {
+                ldb.Sql = "select message from log order by rowid desc";
+                Assert.EndsWith("を終了しました。", (string)ldb.GetData());
+            }
+        }
+    }
+}
