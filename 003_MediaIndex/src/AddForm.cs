@@ -30,7 +30,7 @@ namespace MediaIndex
         protected T AddRow<T>(string label, T box) where T : Control
         {
             this.Controls.Add(new Label { Text = label, Location = new Point(12, top + 3), AutoSize = true });
-            box.Location = new Point(150, top);
+            box.Location = new Point(190, top);
             box.Width = 300;
             this.Controls.Add(box);
             top += 32;
@@ -40,11 +40,11 @@ namespace MediaIndex
         //ボタンを置く
         protected void EndRows()
         {
-            addButton.Location = new Point(270, top + 8);
-            cancelButton.Location = new Point(360, top + 8);
+            addButton.Location = new Point(310, top + 8);
+            cancelButton.Location = new Point(400, top + 8);
             this.Controls.Add(addButton);
             this.Controls.Add(cancelButton);
-            this.ClientSize = new Size(470, top + 48);
+            this.ClientSize = new Size(510, top + 48);
         }
 
         protected abstract void Add();
