@@ -59,9 +59,9 @@ namespace MediaIndex
         }
 
         //最初の行の最初の値。行がなければ null
-        public object GetData(params object[] values)
+        public object GetData()
         {
-            using (var cmd = CreateCommand(values))
+            using (var cmd = CreateCommand(new object[0]))
             {
                 return cmd.ExecuteScalar();
             }
@@ -76,10 +76,10 @@ namespace MediaIndex
         }
 
         //すべての行を値の配列で
-        public List<object[]> GetList(params object[] values)
+        public List<object[]> GetList()
         {
             var list = new List<object[]>();
-            using (var t = GetTable(values))
+            using (var t = GetTable())
             {
                 while (t.Read())
                 {
