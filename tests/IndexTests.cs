@@ -169,5 +169,19 @@ namespace MediaIndex.Tests
             Assert.Equal(new[] { "b=3", "c=" }, list.ConvertAll(kv => kv.Key + "=" + kv.Value));
             Assert.NotNull(app.Log("select time from log where level = 'alert' and message like '%noequals'"));
         }
+
+        // 2つのタスクが同時に新しいファイルを開くと、どちらもスキーマを実行する
+        [Fact]
+        public void SchemaRunsAgainOnADatabaseThatAlreadyHasIt()
+        {
+            using (var mdb = new Mdb(true))
+            using (var ldb = new Ldb(true))
+            {
+                mdb.Sql = File.ReadAllText(Util.GetBasePath("schema/media-2.db.sql"));
+                mdb.Execute();
+                ldb.Sql = File.ReadAllText(Util.GetBasePath("schema/log.db.sql"));
+                ldb.Execute();
+            }
+        }
     }
 }

@@ -1,4 +1,4 @@
-create table media(
+create table if not exists media(
     id integer primary key,
     path text not null,
     name text not null,
@@ -15,4 +15,4 @@ create table media(
     yomi text not null,
     roma text not null
 );
-create index media_path on media(path);
+create index if not exists media_path on media(path);
