@@ -78,6 +78,27 @@ namespace MediaIndex.Tests
             Assert.Equal(before, File.ReadAllText(Util.GetUserPath("folder.def")));
         }
 
+        // Mono の TextBox は Enter を "\n" で入れる。テキストエディタで書いた .def も同じ
+        [Fact]
+        public void LinesEndedWithLfAreUsedAfterOk()
+        {
+            App.OnUi(() =>
+            {
+                var setup = new SetupForm();
+                setup.Show();
+                var types = Get<TextBox>(setup, "mediaTypeBox");
+                types.AppendText("*.tsx=etc\n*.foo=ignore\n");
+                types.Modified = true;
+                var folders = Get<TextBox>(setup, "folderBox");
+                folders.Text = app.Library + "\n/tmp\n";
+                folders.Modified = true;
+                Get<Button>(setup, "acceptButton").PerformClick();
+            });
+            Assert.Equal("etc", AppState.MediaType["*.tsx"]);
+            Assert.Equal("ignore", AppState.MediaType["*.foo"]);
+            Assert.Equal(new[] { app.Library, "/tmp" }, AppState.Folder);
+        }
+
         [Fact]
         public void LogRowsAreReadAndCleared()
         {

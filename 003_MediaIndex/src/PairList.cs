@@ -41,7 +41,7 @@ namespace MediaIndex {
         
         public void Load() {
             using(StreamReader sr = new StreamReader(this.path, System.Text.Encoding.GetEncoding("utf-8"))) {
-                foreach(String value in sr.ReadToEnd().Split(new String[]{"\r\n"}, StringSplitOptions.RemoveEmptyEntries)) {
+                foreach(String value in sr.ReadToEnd().Split(new String[]{"\r\n", "\n"}, StringSplitOptions.RemoveEmptyEntries)) {
                     if(value.Length < 2 || !value.StartsWith("//")) {
                         int i = value.IndexOf('=');
                         if(i == -1) {
