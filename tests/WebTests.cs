@@ -29,6 +29,12 @@ namespace MediaIndex.Tests
         }
 
         [Fact]
+        public void EncodedPathsOutsideWwwrootAnswer404()
+        {
+            Assert.Equal(HttpStatusCode.NotFound, app.Get("/%252e%252e%252fuser%252fmain.def").Status);
+        }
+
+        [Fact]
         public void GetTableAnswersRowsAndErrors()
         {
             var ok = app.Api("GetTable", "sql", "select srandom(1, 2), 'あ'");

@@ -19,7 +19,14 @@ namespace MediaIndex
         public override void Run()
         {
             var path = Uri.UnescapeDataString(con.Request.Url.AbsolutePath).TrimStart('/');
-            SendFile(Path.Combine(Util.GetWwwRootPath(), path == "" ? "index.html" : path));
+            var root = Util.GetWwwRootPath() + Path.DirectorySeparatorChar;
+            var file = Path.GetFullPath(root + (path == "" ? "index.html" : path));
+            //wwwroot の外 (../ を含むパス) は送らない
+            if (!file.StartsWith(root))
+            {
+                throw new WebException(HttpStatusCode.NotFound);
+            }
+            SendFile(file);
         }
 
         protected void SendFile(string path)
