@@ -10,7 +10,7 @@ namespace MediaIndex
         public static bool IsRunning { get; set; }
         private static bool IsCancel;
         private Mdb mdb;
-        private object lockObj = new object();
+        private static object lockObj = new object();
 
         public static void Start()
         {

@@ -38,15 +38,22 @@ namespace MediaIndex
 
             var taskNum = AppState.Main["index.task"];
             int max = taskNum == null ? 2 : taskNum.ToInt();
+            //タスクが動き出す前に数えて、次の Start がすぐに断るようにする
+            Interlocked.Add(ref taskCount, max);
             for( int i = 0; i < max; i++)
             {
                 Task.Factory.StartNew(() => {
-                    Interlocked.Increment(ref taskCount);
-                    new Indexer().Run();
-                    Interlocked.Decrement(ref taskCount);
-                    if(taskCount == 0)
+                    try
                     {
-                        Scanner.Start();
+                        new Indexer().Run();
+                    }
+                    finally
+                    {
+                        //最後に終わったタスクがスキャンを始める
+                        if(Interlocked.Decrement(ref taskCount) == 0)
+                        {
+                            Scanner.Start();
+                        }
                     }
                 }, TaskCreationOptions.AttachedToParent);
             }

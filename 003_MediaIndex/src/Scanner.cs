@@ -14,18 +14,20 @@ namespace MediaIndex {
         Boolean ready;
 
         public static void Start() {
-			if(taskCount > 0) {
-				throw new Exception("すでにスキャン中です。");
-			}
-            using(Mdb m = new Mdb(true)) {
-                m.Sql = "select id from media where tag like '%<!>%' order by regtime desc";
-                using(DbTable t = m.GetTable()) {
-                    while(t.Read()) {
-                        queue.Enqueue(t.GetInt(0));
+            lock(queue) {
+				if(taskCount > 0) {
+					throw new Exception("すでにスキャン中です。");
+				}
+                using(Mdb m = new Mdb(true)) {
+                    m.Sql = "select id from media where tag like '%<!>%' order by regtime desc";
+                    using(DbTable t = m.GetTable()) {
+                        while(t.Read()) {
+                            queue.Enqueue(t.GetInt(0));
+                        }
                     }
                 }
+				StartScanner();
             }
-			StartScanner();
         }
 
 		public static void ScanById(int id) {
@@ -39,12 +41,16 @@ namespace MediaIndex {
             String taskNum = AppState.Main["scan.task"];
             int threadCount = taskNum == null ? 2 : taskNum.ToInt();
 
+            //タスクが動き出す前に数えて、次の Start がすぐに断るようにする
+            Interlocked.Add(ref taskCount, threadCount);
             for(int i = 0; i < threadCount; i++) {
                 Task t = Task.Factory.StartNew(() => {
-					Interlocked.Increment(ref taskCount);
-					Scanner t1 = new Scanner();
-                    t1.Run();
-					Interlocked.Decrement(ref taskCount);
+                    try {
+                        Scanner t1 = new Scanner();
+                        t1.Run();
+                    } finally {
+                        Interlocked.Decrement(ref taskCount);
+                    }
 				}, TaskCreationOptions.AttachedToParent);
             }
         }
@@ -118,6 +124,9 @@ namespace MediaIndex {
                 }
                 this.ready = false;
                 this.Write("exit");
+                if(!this.process.WaitForExit(1000)) {
+                    this.process.Kill();
+                }
                 this.process.Dispose();
                 this.process = null;
             } catch(Exception ex) {
@@ -171,6 +180,7 @@ namespace MediaIndex {
             if(process != null) {
                 this.Write("exit");
                 this.ready = false;
+                this.process.Dispose();
                 this.process = null;
             }
         }
@@ -207,7 +217,7 @@ namespace MediaIndex {
                             break;
                         }
                         if(b == -1) {
-                            System.Threading.Thread.Sleep(500);
+                            throw new Exception("スキャナーが終了しました。");
                         } else {
                             if(cnt >= bf.Length) {
                                 break;
