@@ -93,14 +93,14 @@ namespace MediaIndex.Tests
             using (var ms = new MemoryStream())
             {
                 res.GetResponseStream().CopyTo(ms);
-                return new Reply { Status = res.StatusCode, ContentType = res.ContentType, ETag = res.Headers["ETag"], Body = ms.ToArray() };
+                return new Reply { Status = res.StatusCode, ContentType = res.ContentType, ETag = res.Headers["ETag"], AllowOrigin = res.Headers["Access-Control-Allow-Origin"], Body = ms.ToArray() };
             }
         }
 
         public class Reply
         {
             public HttpStatusCode Status;
-            public string ContentType, ETag;
+            public string ContentType, ETag, AllowOrigin;
             public byte[] Body;
         }
 

@@ -47,6 +47,18 @@ namespace MediaIndex.Tests
             Assert.Equal("パラメータ 'sql' がありません。", (string)app.Api("GetTable")["message"]);
         }
 
+        // GetTable と GetLog は読むだけ。WebApi のほかのメソッドは呼べず、答えはこのサーバーのページにだけ見せる
+        [Fact]
+        public void ApiOnlyReadsAndAnswersOnlyItsOwnPage()
+        {
+            Assert.Equal(1, (int)app.Api("GetTable", "sql", "insert into media values(90002, '/y', 'y', 0, 0, 0, 0, -1, 0, 'etc', '', '', '', '', '')")["code"]);
+            Assert.Null(app.Row("select id from media where id = 90002"));
+            Assert.Equal(1, (int)app.Api("GetLog", "sql", "delete from log")["code"]);
+            Assert.NotNull(app.Log("select rowid from log"));
+            Assert.Equal("指定されたWeb Apiはありません。GetType", (string)app.Api("GetType")["message"]);
+            Assert.Equal("http://localhost:" + AppState.Main["web.port"], app.Get("/api/GetTagList").AllowOrigin);
+        }
+
         [Fact]
         public void ExecSqlRunsOnlyWhenAllowed()
         {
@@ -88,7 +100,16 @@ namespace MediaIndex.Tests
             AppState.Reload();
             Assert.Equal(0, (int)app.Api("Play", "path", clip)["code"]);
             App.Wait(() => File.Exists(clip + ".played"));
-            Assert.Equal("指定されたアプリがありません。設定を確認してください。 /no/player", (string)app.Api("Play", "path", "/a.ts")["message"]);
+            Assert.Equal("指定されたアプリがありません。設定を確認してください。 /no/player", (string)app.Api("Play", "path", Path.Combine(app.Library, "a.ts"))["message"]);
+            // パスの " で引数が切れない。管理フォルダの外は開かない
+            File.Delete(clip + ".played");
+            var quoted = Path.Combine(app.Library, "a \"b\".mp4");
+            File.WriteAllText(quoted, "引用符");
+            Assert.Equal(0, (int)app.Api("Play", "path", quoted)["code"]);
+            App.Wait(() => File.ReadAllText(clip + ".played") == "引用符");
+            File.Delete(quoted);
+            var outside = Path.Combine(Media.TempDir(), "outside.mp4");
+            Assert.Equal("管理フォルダの外のファイルは開けません。" + outside, (string)app.Api("Play", "path", outside)["message"]);
             app.Api("SetPlayData", "id", id);
             var row = app.Row("select count, playtime from media where id = " + id);
             Assert.Equal(1, (int)row[0]);
@@ -98,6 +119,9 @@ namespace MediaIndex.Tests
         [Fact]
         public void ScanAndClearScanDataRedoTheScan()
         {
+            // 登録されていない id のスキャンが失敗しても、スキャンのタスクは終わる
+            app.Api("Scan", "id", "99999");
+            App.Wait(App.ScannersIdle);
             var id = Add(Media.Image(app.Library, "rescan.png", 10, 10, Color.Red));
             var thumb = AppState.ThumbInfoList[0].GetPath((int)id);
             File.Delete(thumb);

@@ -97,6 +97,19 @@ namespace MediaIndex
             return (int)(long)GetData();
         }
 
+        //これからの Sql では読み取り (select) のほかをさせない
+        public void ReadOnly()
+        {
+            con.Authorize += (sender, e) =>
+            {
+                if (e.ActionCode != SQLiteAuthorizerActionCode.Select && e.ActionCode != SQLiteAuthorizerActionCode.Read &&
+                    e.ActionCode != SQLiteAuthorizerActionCode.Function && e.ActionCode != SQLiteAuthorizerActionCode.Recursive)
+                {
+                    e.ReturnCode = SQLiteAuthorizerReturnCode.Deny;
+                }
+            };
+        }
+
         public void BeginTrans()
         {
             trans = con.BeginTransaction();

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace MediaIndex
@@ -18,6 +19,7 @@ namespace MediaIndex
         {
             using (var mdb = new Mdb(true))
             {
+                mdb.ReadOnly();
                 mdb.Sql = GetQuery("sql");
                 ret.data1 = mdb.GetList();
             }
@@ -114,7 +116,13 @@ namespace MediaIndex
         public void Play()
         {
             string path = GetQuery("path", null);
-            Process pr = new Process();
+            //管理フォルダの外のファイルは開かない
+            var full = Path.GetFullPath(path);
+            if (!AppState.Folder.Exists(d => full.StartsWith(d + Path.DirectorySeparatorChar)))
+            {
+                throw new Exception("管理フォルダの外のファイルは開けません。" + path);
+            }
+            using Process pr = new Process();
             string command = GetCommand(path);
             //直接起動
             if (command == null)
@@ -138,8 +146,8 @@ namespace MediaIndex
                 }
                 if (cmdline.Length >= 2)
                 {
-                    //Arguments
-                    pr.StartInfo.Arguments = cmdline[1].Replace("{media}", "\"" + path + "\"");
+                    //Arguments (パスの " は引数を切らないようにエスケープする)
+                    pr.StartInfo.Arguments = cmdline[1].Replace("{media}", "\"" + Regex.Replace(path, @"(\\*)""", @"$1$1\""") + "\"");
                 }
             }
             pr.Start();
@@ -195,6 +203,7 @@ namespace MediaIndex
         {
             using (var ldb = new Ldb(true))
             {
+                ldb.ReadOnly();
                 ldb.Sql = GetQuery("sql");
                 ret.data1 = ldb.GetList();
             }

@@ -27,7 +27,8 @@ namespace MediaIndex
             try
             {
                 var type = this.GetType();
-                type.InvokeMember(func, BindingFlags.Public | BindingFlags.Instance |
+                //WebApi 自身のメソッドだけを呼ぶ
+                type.InvokeMember(func, BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly |
                     BindingFlags.InvokeMethod, null, this, null);
             }
             catch (TargetInvocationException e)
@@ -46,7 +47,7 @@ namespace MediaIndex
 
             try
             {
-                con.Response.Headers["Access-Control-Allow-Origin"] = "*";
+                con.Response.Headers["Access-Control-Allow-Origin"] = "http://localhost:{0}".Formatex(AppState.Main["web.port"]);
 
                 string json = DynamicJson.Serialize(ret);
                 var buf = Encoding.UTF8.GetBytes(json);
