@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -56,6 +57,33 @@ namespace MediaIndex.Tests
             Assert.Equal("video/ds", AppState.MediaType["*.webm"]);
             Assert.Equal("/usr/bin/mpv?{media}", AppState.Player["*.webm"]);
             Assert.Equal(folder, File.ReadAllText(Util.GetUserPath("folder.def")));
+        }
+
+        // 読めなかった設定ファイルがあれば、空の箱で上書きさせない
+        [Fact]
+        public void OkIsRefusedWhenASettingsFileCannotBeRead()
+        {
+            var player = File.ReadAllText(Util.GetUserPath("player.def"));
+            File.Move(Util.GetUserPath("folder.def"), Util.GetUserPath("folder.bak"));
+            SetupForm setup = null;
+            App.BeginOnUi(() => setup = new SetupForm());
+            // 読み込みの失敗を知らせるメッセージボックスを閉じる
+            App.Wait(() =>
+            {
+                App.OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")?.Close());
+                return setup != null;
+            });
+            File.Move(Util.GetUserPath("folder.bak"), Util.GetUserPath("folder.def"));
+            App.OnUi(() =>
+            {
+                setup.Show();
+                var box = Get<TextBox>(setup, "playerBox");
+                box.Text = "*.mkv=/usr/bin/mpv?{media}";
+                box.Modified = true;
+                Get<Button>(setup, "acceptButton").PerformClick();
+                setup.Close();
+            });
+            Assert.Equal(player, File.ReadAllText(Util.GetUserPath("player.def")));
         }
 
         [Fact]

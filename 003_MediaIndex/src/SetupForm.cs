@@ -17,6 +17,8 @@ namespace MediaIndex {
                 this.playerBox.Text = this.ReadDef("player.def");
                 this.mediaTypeBox.Text = this.ReadDef("mediatype.def");
             } catch(Exception ex) {
+                //読めなかった箱のファイルを上書きしないように、OK はさせない
+                this.acceptButton.Enabled = false;
                 MessageBox.Show("設定ファイルの読み込みに失敗しました。" + ex.Message);
             }
         }
