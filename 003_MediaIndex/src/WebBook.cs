@@ -165,6 +165,7 @@ namespace MediaIndex
                 if (res != null)
                 {
                     //すでに開いているものなら既存のインスタンスを返す
+                    res.lastAccess = DateTime.Now;
                     return res;
                 }
                 else
@@ -236,6 +237,7 @@ namespace MediaIndex
 
         void Dispose()
         {
+            lock (readers)
             lock (lockObj)
             {
                 if (timer != null)

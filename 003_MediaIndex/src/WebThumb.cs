@@ -90,7 +90,12 @@ namespace MediaIndex
             int id = url[1].ToInt();
             using (var mdb = new Mdb(true))
             {
-                return Media.Create(mdb, id).Path;
+                var media = Media.Create(mdb, id);
+                if (media == null)
+                {
+                    throw new WebException(HttpStatusCode.NotFound);
+                }
+                return media.Path;
             }
         }
     }
