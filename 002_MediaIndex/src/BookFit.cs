@@ -23,7 +23,9 @@ namespace MediaIndex
         
         public override void Close()
         {
-            archive.Dispose();
+            if (archive != null)
+                archive.Dispose();
+            archive = null;
         }
  
         public override void GetThumb(string path, int width, int height, int col, int row, int quality)
@@ -57,9 +59,11 @@ namespace MediaIndex
  
                     try
                     {
-                        var img = GetImage(pos);
-                        var rect = CalcRect(img, width, height, col, row, i);
-                        g.DrawImage(img, rect);
+                        using (var img = GetImage(pos))
+                        {
+                            var rect = CalcRect(img, width, height, col, row, i);
+                            g.DrawImage(img, rect);
+                        }
                         successCount++;
                     }
                     catch (Exception ex)
@@ -74,6 +78,7 @@ namespace MediaIndex
  
             //Jpeg保存
             SaveJpeg(bmp, path, quality);
+            bmp.Dispose();
         }
  
  
@@ -84,6 +89,8 @@ namespace MediaIndex
             try
             {
                 SevenZipCompressor.SetLibraryPath( SevenZipDllPath);
+                //前に開いたアーカイブを閉じる
+                Close();
                 archive = new SevenZipExtractor(media);
  
                 images = new List<string>();

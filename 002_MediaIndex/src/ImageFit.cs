@@ -23,8 +23,7 @@ namespace MediaIndex
         public override void GetThumb(string path, int width, int height, int col, int row, int quality)
         {
             //合成用画像
-            Bitmap target = new Bitmap(width * col, height * row);
-
+            using (Bitmap target = new Bitmap(width * col, height * row))
             using (var g = Graphics.FromImage(target))
             {
                 g.InterpolationMode = InterpolationMode.High;
@@ -40,7 +39,15 @@ namespace MediaIndex
 
         public override void Open(string media)
         {
+            Close();
             bmp = new Bitmap(media);
+        }
+
+        public override void Close()
+        {
+            if (bmp != null)
+                bmp.Dispose();
+            bmp = null;
         }
 
         public override int GetLength()

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace MediaIndex
@@ -55,9 +56,11 @@ namespace MediaIndex
         public virtual void GetThumb(string path, int width, int height, int col, int row, int quality)
         {
             //サムネイル取得
-            var bmp = GetThumb(width, height, col, row);
-            //Jpeg保存
-            SaveJpeg(bmp, path, quality);
+            using (var bmp = GetThumb(width, height, col, row))
+            {
+                //Jpeg保存
+                SaveJpeg(bmp, path, quality);
+            }
         }
 
         protected virtual Bitmap GetThumb(int width, int height, int col, int row)
@@ -88,9 +91,11 @@ namespace MediaIndex
                     try
                     {
                         //画像取得
-                        var img = GetImage(pos);
-                        var rect = CalcRect(img, width, height, col, row, i);
-                        g.DrawImage(img, rect);
+                        using (var img = GetImage(pos))
+                        {
+                            var rect = CalcRect(img, width, height, col, row, i);
+                            g.DrawImage(img, rect);
+                        }
                         successCount++;
                     }
                     catch (Exception ex)
@@ -133,6 +138,18 @@ namespace MediaIndex
             rect.Y += height * (index / col);
 
             return rect;
+        }
+
+        /// <summary>
+        /// COMオブジェクトを解放する。COMでないもの (null など) はそのまま
+        /// </summary>
+        protected static void ReleaseComObjects(params object[] objects)
+        {
+            foreach (var o in objects)
+            {
+                if (o != null && Marshal.IsComObject(o))
+                    Marshal.ReleaseComObject(o);
+            }
         }
 
         protected void SaveJpeg(Bitmap bmp, string path, int quality)

@@ -165,6 +165,25 @@ namespace MediaIndex
         }
 
         /// <summary>
+        /// 停止。グラフとフィルターを解放する
+        /// </summary>
+        public override void Close()
+        {
+            if (mediaCtrl != null)
+                mediaCtrl.Stop();
+            ReleaseComObjects(nullRenderer, sampleGrabber, source, graphBuilder);
+            nullRenderer = null;
+            sampleGrabber = null;
+            source = null;
+            graphBuilder = null;
+            mediaEvt = null;
+            mediaSeek = null;
+            mediaCtrl = null;
+            basicAudio = null;
+            videoWin = null;
+        }
+
+        /// <summary>
         /// 再生時間を秒単位で取得する。
         /// </summary>
         public override int GetLength()

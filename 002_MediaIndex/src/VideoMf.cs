@@ -44,6 +44,8 @@ namespace MediaIndex
         /// </summary>
         public override void Close()
         {
+            ReleaseComObjects(reader);
+            reader = null;
             MediaFoundation.MFExtern.MFShutdown();
             //for memory leak
             GC.Collect();
@@ -66,6 +68,7 @@ namespace MediaIndex
             MFError.ThrowExceptionForHR(hr);
             MFError.ThrowExceptionForHR(MFAttributes.SetUINT32(MFAttributesClsid.MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING, 1));
             hr = MFExtern.MFCreateSourceReaderFromURL(path, MFAttributes, out reader);
+            ReleaseComObjects(MFAttributes);
             MFError.ThrowExceptionForHR(hr);
 
             //ビデオストリームを選択する
@@ -206,12 +209,23 @@ namespace MediaIndex
             int max, len;
             MFError.ThrowExceptionForHR(mb.Lock(out buff, out max, out len));
 
-            int stride = 4 * formatInfo.Width;
-            Bitmap bmp = new Bitmap(formatInfo.Width, formatInfo.Height, stride, System.Drawing.Imaging.PixelFormat.Format32bppRgb, buff);
-            Bitmap newBmp = new Bitmap(bmp);
-            bmp.Dispose();
+            Bitmap newBmp;
+            try
+            {
+                int stride = 4 * formatInfo.Width;
+                Bitmap bmp = new Bitmap(formatInfo.Width, formatInfo.Height, stride, System.Drawing.Imaging.PixelFormat.Format32bppRgb, buff);
+                newBmp = new Bitmap(bmp);
+                bmp.Dispose();
+            }
+            finally
+            {
+                mb.Unlock();
+                ReleaseComObjects(mb, sample);
+            }
 
-            mb.Unlock();
+            //下から上の行順 (ストライドが負) なら上下を返す
+            if (!formatInfo.TopDown)
+                newBmp.RotateFlip(RotateFlipType.RotateNoneFlipY);
 
             return newBmp;
         }

@@ -35,6 +35,7 @@ namespace MediaIndex
                 proc.WaitForExit();
 
                 desc = proc.ExitCode == 0 ? desc : null;
+                proc.Dispose();
             }
             catch { }
 
