@@ -65,20 +65,19 @@ namespace MediaIndex
 		static string Read()
 		{
 			var st = Console.OpenStandardInput();
-			byte[] data = new byte[2048];
-			int count = 0;
+			var data = new MemoryStream();
 			while (true)
 			{
 				int val = st.ReadByte();
 				if (val == 0) break;
 				if (val == -1)
 				{
-					Thread.Sleep(500);
-					continue;
+					//標準入力が閉じられた (親プロセスが終わった) ので終了する
+					Environment.Exit(0);
 				}
-				data[count++] = (byte)val;
+				data.WriteByte((byte)val);
 			}
-			return Encoding.UTF8.GetString(data, 0, count);
+			return Encoding.UTF8.GetString(data.ToArray());
 		}
 
 		//サムネイルを取得します
