@@ -176,11 +176,7 @@ namespace MediaIndex
             sampleGrabber = null;
             source = null;
             graphBuilder = null;
-            mediaEvt = null;
-            mediaSeek = null;
             mediaCtrl = null;
-            basicAudio = null;
-            videoWin = null;
         }
 
         /// <summary>
