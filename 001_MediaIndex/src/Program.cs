@@ -83,12 +83,12 @@ namespace MediaIndex
 		static void GetThumb(dynamic plugin, string[] cmd)
 		{
 			string path = cmd[1];
-			int x = int.Parse(cmd[2]);
-			int y = int.Parse(cmd[3]);
-			int width = int.Parse(cmd[4]);
-			int height = int.Parse(cmd[5]);
-			int size = int.Parse(cmd[6]);
-			plugin.GetThumb(path, x, y, width, height, size);
+			int width = int.Parse(cmd[2]);
+			int height = int.Parse(cmd[3]);
+			int col = int.Parse(cmd[4]);
+			int row = int.Parse(cmd[5]);
+			int quality = int.Parse(cmd[6]);
+			plugin.GetThumb(path, width, height, col, row, quality);
 		}
 
 		//スキャナープラグインを選択します
