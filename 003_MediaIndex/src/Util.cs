@@ -72,7 +72,7 @@ namespace MediaIndex {
             }
         }
         
-        private static String RegxToWildcard(String wild) {
+        private static String WildcardToRegex(String wild) {
 
             String pattern = Regex.Replace(
             wild,
@@ -93,7 +93,7 @@ namespace MediaIndex {
         }
         
         public static Boolean IsMatch(String str, String wild) {
-            String pattern = RegxToWildcard(wild);
+            String pattern = WildcardToRegex(wild);
             return Regex.IsMatch(str, pattern, RegexOptions.IgnoreCase);
         }
     }
