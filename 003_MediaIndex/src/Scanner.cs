@@ -44,10 +44,9 @@ namespace MediaIndex {
             //タスクが動き出す前に数えて、次の Start がすぐに断るようにする
             Interlocked.Add(ref taskCount, threadCount);
             for(int i = 0; i < threadCount; i++) {
-                Task t = Task.Factory.StartNew(() => {
+                Task.Factory.StartNew(() => {
                     try {
-                        Scanner t1 = new Scanner();
-                        t1.Run();
+                        new Scanner().Run();
                     } finally {
                         Interlocked.Decrement(ref taskCount);
                     }
@@ -71,15 +70,10 @@ namespace MediaIndex {
                         }
                         mediaId = queue.Dequeue();
                     }
-                    Mdb m1 = this.mdb = new Mdb(true);
-                    try {
+                    using(this.mdb = new Mdb(true)) {
                         Media m = Media.Create(this.mdb, mediaId);
                         Log.Info("スキャン中 ({0})... {1}".Formatex(queue.Count, m.Name));
                         Scan(m);
-                    } finally {
-                        if(m1 != null) {
-                            m1.Dispose();
-                        }
                     }
                 }
                 Thread.Sleep(100);
