@@ -263,24 +263,24 @@ namespace MediaIndex
                 return media;
             }
 
-            var medias = FindMoveMedia(f);
-            if( medias == null)
+            var moved = FindMoveMedia(f);
+            if( moved == null)
             {
-                var m = FindRenameMedia(f);
+                var renamed = FindRenameMedia(f);
 
-                if ( m == null)
+                if ( renamed == null)
                 {
                     return AddMedia(f, type);
                 }
 
-                Log.Info("リネームを検出... '{0}' → '{1}'".Formatex(m.Name, f.Name));
-                SetNewPath(m.Id, f.FullName);
-                return m;
+                Log.Info("リネームを検出... '{0}' → '{1}'".Formatex(renamed.Name, f.Name));
+                SetNewPath(renamed.Id, f.FullName);
+                return renamed;
             }
 
-            Log.Info("移動を検出... '{0}' → '{1}'".Formatex(medias.Path, f.DirectoryName));
-            SetNewPath(medias.Id, f.FullName);
-            return medias;
+            Log.Info("移動を検出... '{0}' → '{1}'".Formatex(moved.Path, f.DirectoryName));
+            SetNewPath(moved.Id, f.FullName);
+            return moved;
         }
 
         private string GetMediaType(string path)
