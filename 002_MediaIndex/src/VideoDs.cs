@@ -5,8 +5,6 @@ using System.Runtime.InteropServices;
 
 using DirectShowLib;
 
-using MediaIndex;
-
 
 namespace MediaIndex
 {

@@ -1,4 +1,3 @@
-using MediaIndex;
 using MediaFoundation;
 using MediaFoundation.Misc;
 using MediaFoundation.ReadWrite;
@@ -63,12 +62,12 @@ namespace MediaIndex
             MFError.ThrowExceptionForHR(hr);
 
             // ソースリーダーの準備
-            IMFAttributes MFAttributes = null;
-            hr = MediaFoundation.MFExtern.MFCreateAttributes(out MFAttributes, 1);
+            IMFAttributes attributes = null;
+            hr = MediaFoundation.MFExtern.MFCreateAttributes(out attributes, 1);
             MFError.ThrowExceptionForHR(hr);
-            MFError.ThrowExceptionForHR(MFAttributes.SetUINT32(MFAttributesClsid.MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING, 1));
-            hr = MFExtern.MFCreateSourceReaderFromURL(path, MFAttributes, out reader);
-            ReleaseComObjects(MFAttributes);
+            MFError.ThrowExceptionForHR(attributes.SetUINT32(MFAttributesClsid.MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING, 1));
+            hr = MFExtern.MFCreateSourceReaderFromURL(path, attributes, out reader);
+            ReleaseComObjects(attributes);
             MFError.ThrowExceptionForHR(hr);
 
             //ビデオストリームを選択する
