@@ -9,11 +9,7 @@ namespace MediaIndex
         {
             var s = (uint)(long)args[0];
             var z = (uint)(long)args[1];
-            var x = s & 0xffffffffU;
-            var y = s & 0xffffffffU;
-
-            var w = z ^ y;
-            return Xorshift(z, x, y,w) % 50000U;
+            return Xorshift(z, s, s, z ^ s) % 50000U;
         }
 
         // XORShiftアルゴリズム
