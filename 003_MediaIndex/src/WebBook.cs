@@ -83,10 +83,10 @@ namespace MediaIndex
             DateTime imdt;
             if (ims != null && DateTime.TryParse(ims, out imdt))
             {
-                long reqt = imdt.Ticks / 10000000L;
+                long since = imdt.Ticks / TimeSpan.TicksPerSecond;
                 var lmt = File.GetLastWriteTime(r.MediaPath);
-                long cutt = lmt.Ticks / 10000000L;
-                if (reqt == cutt)
+                long modified = lmt.Ticks / TimeSpan.TicksPerSecond;
+                if (since == modified)
                 {
                     //変更が無いよというメッセージを返す
                     con.Response.StatusCode = 304;
