@@ -198,7 +198,7 @@ namespace MediaIndex {
             String line = null;
             Boolean error = false;
             String errorMessage = null;
-            Task t = Task.Factory.StartNew(() => {
+            Task.Factory.StartNew(() => {
                 try {
                     Byte[] bf = new Byte[512 * 1024];
                     int cnt = 0;
