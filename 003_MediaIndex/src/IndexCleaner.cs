@@ -8,7 +8,7 @@ namespace MediaIndex
     class IndexCleaner
     {
         public static bool IsRunning { get; set; }
-        private static bool IsCancel;
+        private static bool cancel;
         private Mdb mdb;
         private static object lockObj = new object();
 
@@ -30,7 +30,7 @@ namespace MediaIndex
         {
             if( IsRunning == true)
             {
-                IsCancel = true;
+                cancel = true;
             }
         }
 
@@ -87,7 +87,7 @@ namespace MediaIndex
             {
                 lock(lockObj) {
                     IsRunning = false;
-                    IsCancel = false;
+                    cancel = false;
                 }
             }
         }
@@ -105,7 +105,7 @@ namespace MediaIndex
 
         private void CleanThumb(DirectoryInfo dir)
         {
-            if(IsCancel)
+            if(cancel)
             {
                 throw new CancelException();
             }
@@ -158,7 +158,7 @@ namespace MediaIndex
 
         public void RemoveIgnore()
         {
-            if(IsCancel)
+            if(cancel)
             {
                 throw new CancelException();
             }
@@ -169,7 +169,7 @@ namespace MediaIndex
 
         private void RemoveNoManageFile()
         {
-            if(IsCancel)
+            if(cancel)
             {
                 throw new CancelException();
             }
@@ -187,7 +187,7 @@ namespace MediaIndex
 
         private void RemoveNoExists(DirectoryInfo dir)
         {
-            if(IsCancel)
+            if(cancel)
             {
                 throw new CancelException();
             }
